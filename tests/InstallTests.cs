@@ -37,7 +37,7 @@ public class InstallTests : IDisposable
     [InlineData("EInv", "eInvoice_Tdl.tcp", "co_einv.exe")]
     public void EachMode_CopiesItsFilesAndRegistersItsAddOn(string? mode, string tcp, params string[] others)
     {
-        Install(Path.Combine(tally, "tally.exe"), "CalriMex Online", mode);
+        Install("CalriMex Online", mode);
 
         foreach (var file in others.Append(tcp))
             Assert.True(File.Exists(Path.Combine(tally, file)), file);
@@ -57,7 +57,7 @@ public class InstallTests : IDisposable
         }
         finally { Directory.Delete(build, true); }
 
-        Install(Path.Combine(tally, "tally.exe"), "CalriMex Online", "EInv");
+        Install("CalriMex Online", "EInv");
 
         Assert.True(File.Exists(Path.Combine(tally, "eInvoice_Tdl 3.0.tcp")));
         Assert.False(File.Exists(Path.Combine(tally, "eInvoice_Tdl.tcp")));
@@ -73,7 +73,7 @@ public class InstallTests : IDisposable
     {
         File.WriteAllText(Path.Combine(tally, "tally.ini"), ini);
 
-        Install(Path.Combine(tally, "tally.exe"), "CalriMex Online");
+        Install("CalriMex Online");
 
         Assert.Equal(expected.Split('|'), IniLines());
     }
@@ -83,7 +83,7 @@ public class InstallTests : IDisposable
     {
         File.Delete(Path.Combine(tally, "tally.ini"));
 
-        Install(Path.Combine(tally, "tally.exe"), "RenlarelGST");
+        Install("RenlarelGST");
 
         Assert.Equal(["tally.exe"], Directory.GetFileSystemEntries(tally).Select(Path.GetFileName));
     }
@@ -135,13 +135,13 @@ public class InstallTests : IDisposable
         File.ReadAllLines(Path.Combine(tally, "tally.ini")).Select(l => l.Trim()).Where(l => l != "").ToArray();
 
     // OK at the first prompt, the file typed into the dialog, then Return on the last box.
-    void Install(string file, string lastBox, string? mode = null)
+    void Install(string lastBox, string? mode = null)
     {
         using var p = Start(mode);
         try
         {
             Answer("RenlarelGST", "Return");
-            Answer("Select Tally.exe ", "type", file);
+            Answer("Select Tally.exe ", "type", Path.Combine(tally, "tally.exe"));
             Xdo("key", "Return");
             Answer(lastBox, "Return");
         }
@@ -164,10 +164,12 @@ public class InstallTests : IDisposable
         return Process.Start(exe, "60");
     }
 
+    // A program that does not end by itself is killed, and the test fails.
     static void End(Process p)
     {
-        if (!p.WaitForExit(Wait)) p.Kill(true);
-        Assert.True(p.HasExited);
+        bool ended = p.WaitForExit(Wait);
+        if (!ended) p.Kill(true);
+        Assert.True(ended, "the program did not end");
     }
 
     // Waits for a visible window of that title not answered before, focuses it, then sends the keys
