@@ -136,7 +136,7 @@ namespace Ewaybilltally
                     {
                         dltelement = "";
                         dltelement = tallypath;
-                        dltelement = Path.Combine(dltelement, evayfilenameonlineexe);
+                        dltelement = Path.Combine(dltelement, Path.GetFileName(tdlfilepath1));
                         System.IO.File.Copy(tdlfilepath1, dltelement, true);
                     }
 
@@ -213,13 +213,15 @@ namespace Ewaybilltally
                             tdlexist = true;
                         }
                     }
-                    // With no User TDL line, the collected TDL lines are thrown away and replaced
-                    // by just the switch and this add-on. Any TDL entries the file already had are
-                    // lost.
+                    // With no User TDL line, or only a bare one, the switch goes first and the
+                    // collected TDL lines are kept after it, with this add-on unless listed.
                     if (UsrTdlexist == false)
                     {
-                        tdlLneItms = "User TDL=Yes\r\n";
-                        tdlLneItms = tdlLneItms + "TDL=" + evayfilename+ "\r\n";
+                        tdlLneItms = "User TDL=Yes~" + string.Join("~", arrtdlLneItms.Where(l => l.Trim().ToLower() != "User TDL=".ToLower()));
+                        if (tdlexist == false)
+                        {
+                            tdlLneItms = tdlLneItms + "\r\nTDL=" + evayfilename + "\r\n";
+                        }
                     }
                     else if (tdlexist == false)
                     {

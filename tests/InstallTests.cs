@@ -67,8 +67,9 @@ public class InstallTests : IDisposable
     [Theory]
     // An add-on already listed is not added again, and "User TDL=No" still becomes Yes.
     [InlineData("[Tally]\r\nUser TDL=No\r\nTDL=ewaybill.tcp\r\n", "[Tally]|User TDL=Yes|TDL=ewaybill.tcp")]
-    // With no User TDL line the old TDL lines are replaced by the switch and this add-on.
-    [InlineData("[Tally]\r\nTDL=Other.tcp\r\n", "[Tally]|User TDL=Yes|TDL=ewaybill.tcp")]
+    // With no User TDL line, or a bare one, the switch goes first and the old TDL lines stay.
+    [InlineData("[Tally]\r\nTDL=Other.tcp\r\n", "[Tally]|User TDL=Yes|TDL=Other.tcp|TDL=ewaybill.tcp")]
+    [InlineData("[Tally]\r\nUser TDL=\r\nTDL=Other.tcp\r\nTDL=ewaybill.tcp\r\n", "[Tally]|User TDL=Yes|TDL=Other.tcp|TDL=ewaybill.tcp")]
     public void TallyIni_IsRewrittenByItsRules(string ini, string expected)
     {
         File.WriteAllText(Path.Combine(tally, "tally.ini"), ini);
