@@ -218,12 +218,8 @@ namespace Ewaybilltally
                     if (UsrTdlexist == false)
                     {
                         tdlLneItms = "User TDL=Yes~" + string.Join("~", arrtdlLneItms.Where(l => l.Trim().ToLower() != "User TDL=".ToLower()));
-                        if (tdlexist == false)
-                        {
-                            tdlLneItms = tdlLneItms + "\r\nTDL=" + evayfilename + "\r\n";
-                        }
                     }
-                    else if (tdlexist == false)
+                    if (tdlexist == false)
                     {
                         tdlLneItms = tdlLneItms.Replace("~", "\r\n");
                         tdlLneItms = tdlLneItms + "\r\nTDL=" + evayfilename + "\r\n";
