@@ -21,12 +21,12 @@ namespace Ewaybilltally
             Application.SetCompatibleTextRenderingDefault(false);
 
             string tallypath = "";
-            string ewaybillfilename = "GSTR1.xls";
+            string gstr1filename = "GSTR1.xls";
             string gstr2filename = "GSTR2.xls";
             string einvoicefilename = getTdlfilename.getTdlfilenameEInvoice();            
             string excelfilename = getTdlfilenameXLS.getTdlfilenameXLSop();
-            string evayfilename = getTdlfilename.getTdlfilenameEwayBill();
-            string evayfilenameonlineexe = getOnlineExepath.getOnlineExepathEway();
+            string tdlfilename = getTdlfilename.getTdlfilenameEwayBill();
+            string ewayfilenameonlineexe = getOnlineExepath.getOnlineExepathEway();
             string einvoicefilenameonlineexe = getOnlineExepath.getQRCodeExePath();
             bool xlsop = false;
             
@@ -47,16 +47,16 @@ namespace Ewaybilltally
 
             DialogResult res = MessageBox.Show("If you have Tally ERP9 version or above, select \"OK\" and select the location of \"Tally.exe\"" + Environment.NewLine + Environment.NewLine +
                                                "Otherwise click \"Cancel\".", "RenlarelGST", MessageBoxButtons.OKCancel, MessageBoxIcon.Information);
-            string dltelement = "";
+            string destpath = "";
             if (res == DialogResult.Cancel)
             {
                 Application.Exit();
                 return;
             }
             
-            string tdlfilepath = Application.StartupPath + "\\" + evayfilename; 
-            string tdlfilepath1 = Application.StartupPath + "\\" + evayfilenameonlineexe;
-            string excelsourcepath = Application.StartupPath + "\\Excel\\" + ewaybillfilename;
+            string tdlfilepath = Application.StartupPath + "\\" + tdlfilename; 
+            string onlineexepath = Application.StartupPath + "\\" + ewayfilenameonlineexe;
+            string excelsourcepath = Application.StartupPath + "\\Excel\\" + gstr1filename;
             string excelsourcepath2 = Application.StartupPath + "\\Excel\\" + gstr2filename;
             
             xlsop = false;            
@@ -68,24 +68,24 @@ namespace Ewaybilltally
                 // mode's paths together in one place.
                 if (args[0].Trim().ToLower() == "ewaybill".ToLower())
                 {
-                    tdlfilepath = Application.StartupPath + "\\" + evayfilename;
-                    tdlfilepath1 = Application.StartupPath + "\\" + evayfilenameonlineexe;                    
+                    tdlfilepath = Application.StartupPath + "\\" + tdlfilename;
+                    onlineexepath = Application.StartupPath + "\\" + ewayfilenameonlineexe;                    
                     xlsop = false;
                 }
                 if (args[0].Trim().ToLower() == "XLS".ToLower())
                 {                    
-                    evayfilename = excelfilename;
-                    tdlfilepath = Application.StartupPath + "\\" + evayfilename;
-                    // Export to Excel installs no helper exe. An empty tdlfilepath1 skips the copy
+                    tdlfilename = excelfilename;
+                    tdlfilepath = Application.StartupPath + "\\" + tdlfilename;
+                    // Export to Excel installs no helper exe. An empty onlineexepath skips the copy
                     // below.
-                    tdlfilepath1 = "";                    
+                    onlineexepath = "";                    
                     xlsop = true;
                 }
                 if (args[0].Trim().ToLower() == "EInv".ToLower())
                 {                    
-                    evayfilename = einvoicefilename;
-                    tdlfilepath = Application.StartupPath + "\\" + evayfilename;
-                    tdlfilepath1 = Application.StartupPath + "\\" + einvoicefilenameonlineexe;                                        
+                    tdlfilename = einvoicefilename;
+                    tdlfilepath = Application.StartupPath + "\\" + tdlfilename;
+                    onlineexepath = Application.StartupPath + "\\" + einvoicefilenameonlineexe;                                        
                     xlsop = false;
                 }
             }
@@ -110,34 +110,34 @@ namespace Ewaybilltally
                         {
                             einvoicefilename = "eInvoice_Tdl 3.0.tcp";
                         }
-                        evayfilename = einvoicefilename;
-                        tdlfilepath = Application.StartupPath + "\\" + evayfilename;
+                        tdlfilename = einvoicefilename;
+                        tdlfilepath = Application.StartupPath + "\\" + tdlfilename;
                     }
                     if (System.IO.File.Exists(tdlfilepath))
                     {
-                        dltelement = "";
-                        dltelement = tallypath;
-                        dltelement = Path.Combine(dltelement, evayfilename);
-                        System.IO.File.Copy(tdlfilepath, dltelement, true);
+                        destpath = "";
+                        destpath = tallypath;
+                        destpath = Path.Combine(destpath, tdlfilename);
+                        System.IO.File.Copy(tdlfilepath, destpath, true);
 
-                        if (!string.IsNullOrEmpty(tdlfilepath1) && System.IO.File.Exists(tdlfilepath1))
+                        if (!string.IsNullOrEmpty(onlineexepath) && System.IO.File.Exists(onlineexepath))
                         {
-                            System.IO.File.Copy(tdlfilepath1, System.IO.Path.Combine(tallypath, Path.GetFileName(tdlfilepath1)), true);
+                            System.IO.File.Copy(onlineexepath, System.IO.Path.Combine(tallypath, Path.GetFileName(onlineexepath)), true);
                         }
                         // This is reset to the e-way bill helper whichever mode is running. In
                         // e-invoice mode the check below can therefore also copy
                         // RenlarelGST_Online.exe if it sits next to this program.
-                        tdlfilepath1 = Path.Combine(Application.StartupPath, evayfilenameonlineexe);
+                        onlineexepath = Path.Combine(Application.StartupPath, ewayfilenameonlineexe);
                     }
-                    // In XLS mode tdlfilepath1 starts empty, but it is reset above whenever the
+                    // In XLS mode onlineexepath starts empty, but it is reset above whenever the
                     // .tcp file exists. The xlsop check is what stops a helper exe from being
                     // copied for Excel export.
-                    if (System.IO.File.Exists(tdlfilepath1) && xlsop == false)
+                    if (System.IO.File.Exists(onlineexepath) && xlsop == false)
                     {
-                        dltelement = "";
-                        dltelement = tallypath;
-                        dltelement = Path.Combine(dltelement, Path.GetFileName(tdlfilepath1));
-                        System.IO.File.Copy(tdlfilepath1, dltelement, true);
+                        destpath = "";
+                        destpath = tallypath;
+                        destpath = Path.Combine(destpath, Path.GetFileName(onlineexepath));
+                        System.IO.File.Copy(onlineexepath, destpath, true);
                     }
 
 
@@ -149,22 +149,22 @@ namespace Ewaybilltally
                         if (xlsop == true)
                         {
 
-                            dltelement = "";
-                            dltelement = tallypath;
-                            dltelement = Path.Combine(dltelement, "Excel");
+                            destpath = "";
+                            destpath = tallypath;
+                            destpath = Path.Combine(destpath, "Excel");
 
-                            if (!System.IO.Directory.Exists(dltelement))
+                            if (!System.IO.Directory.Exists(destpath))
                             {
-                                System.IO.Directory.CreateDirectory(dltelement);
+                                System.IO.Directory.CreateDirectory(destpath);
                             }
 
-                            dltelement = Path.Combine(dltelement, ewaybillfilename);
-                            System.IO.File.Copy(excelsourcepath, dltelement, true);
+                            destpath = Path.Combine(destpath, gstr1filename);
+                            System.IO.File.Copy(excelsourcepath, destpath, true);
 
-                            dltelement = "";
-                            dltelement = tallypath;
-                            dltelement = Path.Combine(dltelement, "Excel\\" + gstr2filename);
-                            System.IO.File.Copy(excelsourcepath2, dltelement, true);
+                            destpath = "";
+                            destpath = tallypath;
+                            destpath = Path.Combine(destpath, "Excel\\" + gstr2filename);
+                            System.IO.File.Copy(excelsourcepath2, destpath, true);
 
                         }
 
@@ -174,7 +174,7 @@ namespace Ewaybilltally
                     // first, so any TDL settings end up at the end of the file.
                     string[] readText = File.ReadAllLines(tallyiniFileName);
                     int i = 0;
-                    string addtitini = "";
+                    string initext = "";
                     string tdlLneItms = "";
                     for (i = 0; i < readText.Length; i++)
                     {
@@ -189,7 +189,7 @@ namespace Ewaybilltally
                         }
                         else
                         {
-                            addtitini = addtitini + readText[i] + Environment.NewLine;
+                            initext = initext + readText[i] + Environment.NewLine;
                         }
                     }
 
@@ -208,7 +208,7 @@ namespace Ewaybilltally
                         }
                         // The match uses Contains, so a line such as "TDL=ewaybill.tcp.bak" also
                         // counts as already registered and no new line is added.
-                        if (arrtdlLneItms[i].Trim().ToLower().Contains(("TDL=" + evayfilename).ToLower()))
+                        if (arrtdlLneItms[i].Trim().ToLower().Contains(("TDL=" + tdlfilename).ToLower()))
                         {
                             tdlexist = true;
                         }
@@ -222,23 +222,23 @@ namespace Ewaybilltally
                     if (tdlexist == false)
                     {
                         tdlLneItms = tdlLneItms.Replace("~", "\r\n");
-                        tdlLneItms = tdlLneItms + "\r\nTDL=" + evayfilename + "\r\n";
+                        tdlLneItms = tdlLneItms + "\r\nTDL=" + tdlfilename + "\r\n";
                     }
                     // This catches a "User TDL=No" that survives in the kept text when the file
                     // already listed this add-on. The array edits above are never joined back into
                     // tdlLneItms.
                     tdlLneItms = tdlLneItms.Replace("User TDL=No", "User TDL=Yes");
                     tdlLneItms = tdlLneItms.Replace("~", "\r\n");
-                    addtitini = addtitini + "\r\n" + tdlLneItms + "\r\n";
+                    initext = initext + "\r\n" + tdlLneItms + "\r\n";
 
                     // The file is deleted and then recreated by appending, so the result holds
-                    // only addtitini. If the write fails, tally.ini is left missing.
+                    // only initext. If the write fails, tally.ini is left missing.
                     if (System.IO.File.Exists(tallyiniFileName))
                     {
                         System.IO.File.Delete(tallyiniFileName);
                     }
                     StreamWriter sw = File.AppendText(tallyiniFileName);
-                    sw.Write(addtitini);
+                    sw.Write(initext);
                     sw.Close();
 
                     if (xlsop == false)
