@@ -115,9 +115,7 @@ namespace Ewaybilltally
                     }
                     if (System.IO.File.Exists(tdlfilepath))
                     {
-                        destpath = "";
-                        destpath = tallypath;
-                        destpath = Path.Combine(destpath, tdlfilename);
+                        destpath = Path.Combine(tallypath, tdlfilename);
                         System.IO.File.Copy(tdlfilepath, destpath, true);
 
                         if (!string.IsNullOrEmpty(onlineexepath) && System.IO.File.Exists(onlineexepath))
@@ -134,9 +132,7 @@ namespace Ewaybilltally
                     // copied for Excel export.
                     if (System.IO.File.Exists(onlineexepath) && xlsop == false)
                     {
-                        destpath = "";
-                        destpath = tallypath;
-                        destpath = Path.Combine(destpath, Path.GetFileName(onlineexepath));
+                        destpath = Path.Combine(tallypath, Path.GetFileName(onlineexepath));
                         System.IO.File.Copy(onlineexepath, destpath, true);
                     }
 
@@ -149,9 +145,7 @@ namespace Ewaybilltally
                         if (xlsop == true)
                         {
 
-                            destpath = "";
-                            destpath = tallypath;
-                            destpath = Path.Combine(destpath, "Excel");
+                            destpath = Path.Combine(tallypath, "Excel");
 
                             if (!System.IO.Directory.Exists(destpath))
                             {
@@ -161,9 +155,7 @@ namespace Ewaybilltally
                             destpath = Path.Combine(destpath, gstr1filename);
                             System.IO.File.Copy(excelsourcepath, destpath, true);
 
-                            destpath = "";
-                            destpath = tallypath;
-                            destpath = Path.Combine(destpath, "Excel\\" + gstr2filename);
+                            destpath = Path.Combine(tallypath, "Excel\\" + gstr2filename);
                             System.IO.File.Copy(excelsourcepath2, destpath, true);
 
                         }
